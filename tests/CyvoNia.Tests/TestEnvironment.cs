@@ -39,12 +39,11 @@ public sealed class TestEnvironment : IDisposable
         return new CdnClient();
     }
 
-    public static string Write(string root, string relative, string text)
+    public static void Write(string root, string relative, string text)
     {
         string path = Path.Combine(root, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);
-        return path;
     }
 
     public static int FreePort()
