@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         {
             // 0) Auto-update do launcher: se houver versão nova, o SelfUpdate baixa,
             //    troca e reexecuta. Progresso: bytes baixados na barra inferior.
-            var updateProgress = new System.Progress<long>(got =>
+            var updateProgress = new Progress<long>(got =>
             {
                 Ui(() =>
                 {
@@ -446,7 +446,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            System.Windows.Application.Current.Shutdown();
+            Application.Current.Shutdown();
         }
     }
 
