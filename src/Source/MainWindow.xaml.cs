@@ -254,7 +254,7 @@ public partial class MainWindow : Window
                     }
                 }
 
-                done += fileTotal > 0 ? fileTotal : 0;
+                done += fileTotal;
             }
 
             // Verifica final: tudo que o manifesto lista tem que estar igual,
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
                 return new Manifest
                 {
                     Version = "local",
-                    Files = new List<ManifestFile>(1) { new() { Path = "ValtalioClient.exe", Size = new FileInfo(clientPath).Length } }
+                    Files = new List<ManifestFile> { new() { Path = "ValtalioClient.exe", Size = new FileInfo(clientPath).Length } }
                 };
             }
             throw;
