@@ -150,8 +150,8 @@ public partial class MainWindow : Window
 
         try
         {
-            // 0) Auto-update do launcher: se houver versão nova, o SelfUpdate baixa,
-            //    troca e reexecuta. Progresso: bytes baixados na barra inferior.
+            // Auto-update do launcher: se houver versão nova, o SelfUpdate baixa,
+            // troca e reexecuta. Progresso: bytes baixados na barra inferior.
             var updateProgress = new Progress<long>(got =>
             {
                 Ui(() =>
